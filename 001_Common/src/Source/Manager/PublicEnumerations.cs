@@ -1,0 +1,8 @@
+namespace Licensing
+{
+    public enum KeyTypes
+    {
+        RandomKey,
+        MD5Key
+    }
+}
