@@ -346,13 +346,13 @@ namespace ScaleServerService
     {
       try
       {
+        this.backgroundWorker1.CancelAsync();
+
         if (this.ipport1.Connected)
         {
           this.Tare = 0;
 
           this.Weight = 0;
-
-          this.backgroundWorker1.CancelAsync();
 
           this.ClosePort();
 

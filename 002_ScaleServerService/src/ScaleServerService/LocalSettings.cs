@@ -14,6 +14,9 @@ namespace ScaleServerService
     public class LocalSettings
     {
         static Mutex m = new Mutex();
+        // ReadStrings/WriteStrings delimit with char 3, which XML holds only as an unchecked character reference
+        static XmlReaderSettings readerSettings = new XmlReaderSettings() { CheckCharacters = false };
+        static XmlWriterSettings writerSettings = new XmlWriterSettings() { CheckCharacters = false };
         #region Local Settings Code
 
         static string _FileName = string.Format("{0}\\ZENDALIA Scales, LLC\\Pay To Weigh\\LocalSettings.config",
@@ -54,7 +57,7 @@ namespace ScaleServerService
             if (File.Exists(FileName))
             {
                 //load it.
-                using (XmlReader rdr = XmlReader.Create(FileName))
+                using (XmlReader rdr = XmlReader.Create(FileName, readerSettings))
                 {
                     xmlDoc.Load(rdr);
                 }
@@ -80,7 +83,7 @@ namespace ScaleServerService
         {
             if (xmlDoc != null)
             {
-                using (XmlWriter wrt = XmlWriter.Create(FileName))
+                using (XmlWriter wrt = XmlWriter.Create(FileName, writerSettings))
                 {
                     xmlDoc.Save(wrt);
                 }
@@ -410,7 +413,7 @@ namespace ScaleServerService
         {
             using (MemoryStream ms = new MemoryStream())
             {
-                using (XmlWriter wr = XmlWriter.Create(ms))
+                using (XmlWriter wr = XmlWriter.Create(ms, writerSettings))
                 {
                     xmlDoc.Save(wr);
                 }
@@ -432,7 +435,7 @@ namespace ScaleServerService
                     wr.Write(Settings);
                 }
                 ms.Position = 0;
-                using (XmlReader rdr = XmlReader.Create(ms))
+                using (XmlReader rdr = XmlReader.Create(ms, readerSettings))
                 {
                     xmlDoc.Load(rdr);
                 }

@@ -62,7 +62,7 @@ namespace ScaleServerService
 
             if (e.Request.Header.RequestPath == "/")
             {
-                aPath = this.RootPath + @"\" + this.DefaultDocument;
+                aPath = this.RootPath + Path.DirectorySeparatorChar + this.DefaultDocument;
             }
             else
             {

@@ -1,0 +1,59 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Xml;
+using Xunit;
+
+namespace ScaleServerService.Tests
+{
+    public class SettingsTests
+    {
+        public SettingsTests()
+        {
+            TestEnvironment.Init();
+        }
+
+        static XmlDocument SettingsFile()
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml(File.ReadAllText(LocalSettings.FileName));
+            return doc;
+        }
+
+        [Fact]
+        public void MissingKeyInANestedNodeReturnsItsDefaultAndIsWrittenToTheFile()
+        {
+            Assert.Equal(17, LocalSettings.ReadInt("Tests/Nested/Deep", "Missing", 17));
+
+            XmlNode key = SettingsFile().SelectSingleNode("configuration/Tests/Nested/Deep/add[@key='Missing']");
+            Assert.NotNull(key);
+            Assert.Equal("17", key.Attributes["value"].Value);
+
+            LocalSettings.WriteInt("Tests/Nested/Deep", "Missing", 18);
+            Assert.Equal(18, LocalSettings.ReadInt("Tests/Nested/Deep", "Missing", 17));
+        }
+
+        [Fact]
+        public void StringListsAreStoredWithTheChar3Delimiter()
+        {
+            string[] defaults = new[] { "one", "two" };
+            Assert.Same(defaults, LocalSettings.ReadStrings("Tests/Lists", "Defaults", defaults));
+            Assert.Equal("one\x3two", LocalSettings.ReadString("Tests/Lists", "Defaults", string.Empty));
+
+            LocalSettings.WriteStrings("Tests/Lists", "Written", new List<string> { "a", "b c", "d" });
+            Assert.Equal(new List<string> { "a", "b c", "d" }, LocalSettings.ReadStrings("Tests/Lists", "Written", new List<string>()));
+        }
+
+        [Fact]
+        public void AppliedSettingsAreReadAndSaved()
+        {
+            LocalSettings.ReadString("Tests/Applied", "Key", "before");
+            string settings = LocalSettings.ReadSettings().Replace("value=\"before\"", "value=\"after\"");
+
+            LocalSettings.ApplySettings(settings);
+
+            Assert.Equal("after", LocalSettings.ReadString("Tests/Applied", "Key", "before"));
+            Assert.Contains("value=\"after\"", LocalSettings.ReadSettings());
+            Assert.Equal("after", SettingsFile().SelectSingleNode("configuration/Tests/Applied/add[@key='Key']").Attributes["value"].Value);
+        }
+    }
+}

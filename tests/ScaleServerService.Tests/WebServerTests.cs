@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Net;
+using Xunit;
+
+namespace ScaleServerService.Tests
+{
+    public class WebServerTests
+    {
+        static string PageFolder()
+        {
+            DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(folder.FullName, "002_ScaleServerService")))
+                folder = folder.Parent;
+            return Path.Combine(folder.FullName, "002_ScaleServerService", "src", "ScaleServerService", "www");
+        }
+
+        [Fact]
+        public void ServesTheFrontPageFilesAndNotFound()
+        {
+            TestEnvironment.Init();
+            LocalSettings.WriteString("WebServer", "ServerIP", "127.0.0.1");
+            LocalSettings.WriteInt("Service", "Port", 6103);
+            string styles = Path.Combine(TestEnvironment.Folder, "styles");
+            Directory.CreateDirectory(styles);
+            File.WriteAllText(Path.Combine(styles, "site.css"), "body { color: black; }");
+
+            WebServer server = new WebServer();
+            server.Port = TestEnvironment.FreePort();
+            server.RootPath = PageFolder();
+            server.Start();
+            try
+            {
+                string root = string.Format("http://127.0.0.1:{0}/", server.Port);
+                using (WebClient web = new WebClient())
+                {
+                    string page = web.DownloadString(root);
+                    Assert.Contains("http://127.0.0.1:6103/json", page);
+                    Assert.DoesNotContain("$Server", page);
+                    Assert.Equal("text/html", web.ResponseHeaders[HttpResponseHeader.ContentType]);
+
+                    server.RootPath = styles;
+                    Assert.Equal("body { color: black; }", web.DownloadString(root + "site.css"));
+                    Assert.Equal("text/css", web.ResponseHeaders[HttpResponseHeader.ContentType]);
+
+                    WebException missing = Assert.Throws<WebException>(() => web.DownloadString(root + "missing.html"));
+                    Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
+                }
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+    }
+}
