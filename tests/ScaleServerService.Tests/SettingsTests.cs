@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
@@ -54,6 +55,38 @@ namespace ScaleServerService.Tests
             Assert.Equal("after", LocalSettings.ReadString("Tests/Applied", "Key", "before"));
             Assert.Contains("value=\"after\"", LocalSettings.ReadSettings());
             Assert.Equal("after", SettingsFile().SelectSingleNode("configuration/Tests/Applied/add[@key='Key']").Attributes["value"].Value);
+        }
+
+        [Fact]
+        public void NextStartReadsTheFileWhoseNameHoldsBackslashes()
+        {
+            // as under Mono, where the default name's backslashes are part of the file name
+            string file = Path.Combine(TestEnvironment.Folder, "ZENDALIA\\Pay To Weigh\\LocalSettings.config");
+
+            Assert.Equal("default", StartAndReadKey(file));
+            Assert.Equal("written", StartAndReadKey(file));
+        }
+
+        static string StartAndReadKey(string file)
+        {
+            AppDomain start = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                start.SetData("file", file);
+                start.DoCallBack(ReadAndWriteKey);
+                return (string)start.GetData("value");
+            }
+            finally
+            {
+                AppDomain.Unload(start);
+            }
+        }
+
+        static void ReadAndWriteKey()
+        {
+            LocalSettings.FileName = (string)AppDomain.CurrentDomain.GetData("file");
+            AppDomain.CurrentDomain.SetData("value", LocalSettings.ReadString("Tests", "Start", "default"));
+            LocalSettings.WriteString("Tests", "Start", "written");
         }
     }
 }

@@ -14,8 +14,9 @@ namespace ScaleServerService
     public class LocalSettings
     {
         static Mutex m = new Mutex();
-        // ReadStrings/WriteStrings delimit with char 3, which XML holds only as an unchecked character reference
-        static XmlReaderSettings readerSettings = new XmlReaderSettings() { CheckCharacters = false };
+        // ReadStrings/WriteStrings delimit with char 3, which XML holds only as an unchecked character reference;
+        // the file is read as a stream, since a path read as a URI turns its backslashes into slashes under Mono
+        static XmlReaderSettings readerSettings = new XmlReaderSettings() { CheckCharacters = false, CloseInput = true };
         static XmlWriterSettings writerSettings = new XmlWriterSettings() { CheckCharacters = false };
         #region Local Settings Code
 
@@ -57,7 +58,7 @@ namespace ScaleServerService
             if (File.Exists(FileName))
             {
                 //load it.
-                using (XmlReader rdr = XmlReader.Create(FileName, readerSettings))
+                using (XmlReader rdr = XmlReader.Create(File.OpenRead(FileName), readerSettings))
                 {
                     xmlDoc.Load(rdr);
                 }
