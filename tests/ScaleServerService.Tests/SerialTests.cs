@@ -58,7 +58,8 @@ namespace ScaleServerService.Tests
             {
                 if (scale != null)
                     scale.Stop();
-                socat.Kill();
+                if (!socat.HasExited)
+                    socat.Kill();
                 File.Delete("/dev/ttyS" + n);
             }
         }

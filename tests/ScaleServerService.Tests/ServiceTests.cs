@@ -11,12 +11,13 @@ namespace ScaleServerService.Tests
     {
         readonly ScaleData inbound = new ScaleData { Oid = Guid.NewGuid(), Name = "Inbound", Description = "North gate", Weight = "12340 lb", ShowZero = true };
         readonly ScaleData outbound = new ScaleData { Oid = Guid.NewGuid(), Name = "Outbound", Description = "South gate", Weight = "0 lb", ShowReboot = true };
-        readonly Scale scale = new Scale();
+        readonly Scale scale;
         readonly string url;
 
         public ServiceTests()
         {
             TestEnvironment.Init();
+            scale = new Scale();
             ScaleService.Scales.Add(inbound);
             ScaleService.Scales.Add(outbound);
             scale.ScaleID = inbound.Oid;

@@ -23,6 +23,7 @@ namespace ScaleServerService.Tests
 
         static TestEnvironment()
         {
+            Directory.CreateDirectory(Folder);
             LocalSettings.FileName = Path.Combine(Folder, "config", "LocalSettings.config");
         }
 
