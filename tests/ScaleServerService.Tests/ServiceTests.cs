@@ -1,8 +1,6 @@
 using System;
-using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
-using ScaleServerService.Data;
 using Xunit;
 
 namespace ScaleServerService.Tests
