@@ -104,8 +104,8 @@ namespace ScaleServerService
             {
                 Trace.WriteLine(buffer);
                 buffer = string.Empty;
-                success = true;
                 Close();
+                success = true;
             }
         }
 
