@@ -366,6 +366,8 @@ namespace ScaleServerService
 
       try
       {
+        this._Active = false;
+
         this.DisposeOfPort();
       }
       catch (Exception e)
@@ -584,7 +586,7 @@ namespace ScaleServerService
 
       for (int i = 0; i < data.Length; i++)
       {
-        if ((data[i] >= '0' && data[i] <= '9') || (data[i] == '.'))
+        if ((data[i] >= '0' && data[i] <= '9') || (data[i] == '.') || (data[i] == '-'))
           d += data[i].ToString();
       }
 
@@ -1152,7 +1154,14 @@ namespace ScaleServerService
       {
         foreach (Connection c in this.ServerPort.Connections.Values)
         {
-          c.DataToSend = Data;
+          try
+          {
+            c.DataToSend = Data;
+          }
+          catch (Exception e)
+          {
+            Trace.WriteLine($"{this.Host}:{this.Port} '{e.Message}'");
+          }
         }
       }
       catch

@@ -228,11 +228,15 @@ namespace RemObjects.SDK
 
         public string ReadAnsiString(string name) => (string)Read(name, typeof(string));
 
+        public string ReadUtf8String(string name) => (string)Read(name, typeof(string));
+
         public bool ReadBoolean(string name) => (bool)Read(name, typeof(bool));
 
         public void WriteGuid(string name, Guid value) => Write(name, value);
 
         public void WriteAnsiString(string name, string value) => Write(name, value);
+
+        public void WriteUtf8String(string name, string value) => Write(name, value);
 
         public void WriteBoolean(string name, bool value) => Write(name, value);
 

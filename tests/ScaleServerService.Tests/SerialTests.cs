@@ -52,6 +52,14 @@ namespace ScaleServerService.Tests
                     Assert.True(TestEnvironment.WaitUntil(() => scale.Weight == 2480), "weight " + scale.Weight);
                     Assert.Equal("lb", scale.Units);
                     Assert.Contains("\u0002    2480LG \r", TestEnvironment.ReadUntil(client, "LG \r"));
+
+                    scale.Stop();
+                    scale.Start();
+                    line = System.Text.Encoding.ASCII.GetBytes("\u0002    1250LG \r\n");
+                    device.Write(line, 0, line.Length);
+                    device.Flush();
+
+                    Assert.True(TestEnvironment.WaitUntil(() => scale.Weight == 1250), "weight after a restart " + scale.Weight);
                 }
             }
             finally

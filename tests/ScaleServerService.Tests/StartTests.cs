@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 namespace ScaleServerService.Tests
@@ -74,6 +75,36 @@ namespace ScaleServerService.Tests
             {
                 ScaleManager.Instance.Stop();
             }
+        }
+
+        [Fact]
+        public void StopShutsTheScalesDownWhileTheirWeightsAreRead()
+        {
+            for (int i = 0; i < 100; i++)
+                ScaleManager.Instance.Scales.Add(new Scale());
+            Exception failure = null;
+            ManualResetEvent reading = new ManualResetEvent(false);
+            Thread reader = new Thread(() =>
+            {
+                try
+                {
+                    reading.Set();
+                    while (ScaleManager.Instance.Scales.Count > 0)
+                        ScaleManager.Instance.GetWeight(Guid.NewGuid());
+                }
+                catch (Exception e)
+                {
+                    failure = e;
+                }
+            });
+            reader.Start();
+            reading.WaitOne();
+
+            ScaleManager.Instance.Stop();
+
+            reader.Join();
+            Assert.Null(failure);
+            Assert.Empty(ScaleManager.Instance.Scales);
         }
     }
 }

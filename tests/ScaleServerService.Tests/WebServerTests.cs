@@ -46,6 +46,13 @@ namespace ScaleServerService.Tests
                     WebException missing = Assert.Throws<WebException>(() => web.DownloadString(root + "missing.html"));
                     Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)missing.Response).StatusCode);
                 }
+
+                // a path that leaves the served folder is not found
+                File.WriteAllText(Path.Combine(TestEnvironment.Folder, "outside.css"), "outside");
+                RemObjects.InternetPack.Http.HttpServerResponse outside = new RemObjects.InternetPack.Http.HttpServerResponse();
+                server.ReturnDocument(outside, styles + "/../outside.css", "text/css");
+                Assert.Null(outside.ContentStream);
+                Assert.Contains("not found", outside.ContentString);
             }
             finally
             {

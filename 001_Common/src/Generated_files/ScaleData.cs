@@ -131,20 +131,20 @@ namespace ScaleServerService
       if (serializer.RecordStrictOrder)
       {
         Oid = serializer.ReadGuid("Oid");
-        Name = serializer.ReadAnsiString("Name");
-        Description = serializer.ReadAnsiString("Description");
-        Weight = serializer.ReadAnsiString("Weight");
+        Name = serializer.ReadUtf8String("Name");
+        Description = serializer.ReadUtf8String("Description");
+        Weight = serializer.ReadUtf8String("Weight");
         ShowReboot = serializer.ReadBoolean("ShowReboot");
         ShowZero = serializer.ReadBoolean("ShowZero");
       }
       else
       {
-        Description = serializer.ReadAnsiString("Description");
-        Name = serializer.ReadAnsiString("Name");
+        Description = serializer.ReadUtf8String("Description");
+        Name = serializer.ReadUtf8String("Name");
         Oid = serializer.ReadGuid("Oid");
         ShowReboot = serializer.ReadBoolean("ShowReboot");
         ShowZero = serializer.ReadBoolean("ShowZero");
-        Weight = serializer.ReadAnsiString("Weight");
+        Weight = serializer.ReadUtf8String("Weight");
       }
     }
     
@@ -153,20 +153,20 @@ namespace ScaleServerService
       if (serializer.RecordStrictOrder)
       {
         serializer.WriteGuid("Oid", Oid);
-        serializer.WriteAnsiString("Name", Name);
-        serializer.WriteAnsiString("Description", Description);
-        serializer.WriteAnsiString("Weight", Weight);
+        serializer.WriteUtf8String("Name", Name);
+        serializer.WriteUtf8String("Description", Description);
+        serializer.WriteUtf8String("Weight", Weight);
         serializer.WriteBoolean("ShowReboot", ShowReboot);
         serializer.WriteBoolean("ShowZero", ShowZero);
       }
       else
       {
-        serializer.WriteAnsiString("Description", Description);
-        serializer.WriteAnsiString("Name", Name);
+        serializer.WriteUtf8String("Description", Description);
+        serializer.WriteUtf8String("Name", Name);
         serializer.WriteGuid("Oid", Oid);
         serializer.WriteBoolean("ShowReboot", ShowReboot);
         serializer.WriteBoolean("ShowZero", ShowZero);
-        serializer.WriteAnsiString("Weight", Weight);
+        serializer.WriteUtf8String("Weight", Weight);
       }
     }
   }

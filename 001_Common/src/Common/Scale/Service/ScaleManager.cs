@@ -72,12 +72,15 @@ namespace ScaleServerService
         {
             try
             {
-                while (Scales.Count > 0)
+                lock (Scales)
                 {
-                    Scale s = Scales[0];
-                    s.Stop();
-                    Scales.Remove(s);
-                    s.Dispose();
+                    while (Scales.Count > 0)
+                    {
+                        Scale s = Scales[0];
+                        s.Stop();
+                        Scales.Remove(s);
+                        s.Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -88,46 +91,55 @@ namespace ScaleServerService
 
         private Scale GetScale(Guid scale)
         {
-            foreach (Scale scl in Scales)
+            lock (Scales)
             {
-                if (scale == scl.ScaleID)
-                    return scl;
-            }
+                foreach (Scale scl in Scales)
+                {
+                    if (scale == scl.ScaleID)
+                        return scl;
+                }
 
-            Scale s = new Scale();
-            Scales.Add(s);
-            return s;
+                Scale s = new Scale();
+                Scales.Add(s);
+                return s;
+            }
         }
 
         private ScaleData GetScaleData(ScaleDefinition scale)
         {
-            foreach(ScaleData scl in ScaleService.Scales)
+            lock (ScaleService.Scales)
             {
-                if (scale.Oid == scl.Oid)
-                    return scl;
-            }
+                foreach(ScaleData scl in ScaleService.Scales)
+                {
+                    if (scale.Oid == scl.Oid)
+                        return scl;
+                }
 
-            ScaleData s = new ScaleData();
-            ScaleService.Scales.Add(s);
-            return s;
+                ScaleData s = new ScaleData();
+                ScaleService.Scales.Add(s);
+                return s;
+            }
         }
 
         private void RemoveScale(Guid scale)
         {
             try
             {
-                for (int i = Scales.Count - 1; i >= 0; i--)
+                lock (Scales)
                 {
-                    if (Scales[i].ScaleID == scale)
+                    for (int i = Scales.Count - 1; i >= 0; i--)
                     {
-                        Scale s = Scales[i];
-                        try
+                        if (Scales[i].ScaleID == scale)
                         {
-                            Scales[i].Stop();
+                            Scale s = Scales[i];
+                            try
+                            {
+                                Scales[i].Stop();
+                            }
+                            catch { }
+                            Scales.RemoveAt(i);
+                            s.Dispose();
                         }
-                        catch { }
-                        Scales.RemoveAt(i);
-                        s.Dispose();
                     }
                 }
             }
@@ -135,10 +147,13 @@ namespace ScaleServerService
 
             try
             {
-                for (int i = ScaleService.Scales.Count - 1; i >= 0; i--)
+                lock (ScaleService.Scales)
                 {
-                    if (ScaleService.Scales[i].Oid == scale)
-                        ScaleService.Scales.RemoveAt(i);
+                    for (int i = ScaleService.Scales.Count - 1; i >= 0; i--)
+                    {
+                        if (ScaleService.Scales[i].Oid == scale)
+                            ScaleService.Scales.RemoveAt(i);
+                    }
                 }
             }
             catch{}
@@ -226,22 +241,25 @@ namespace ScaleServerService
                     }
                 }
 
-                for(int i=0;i<ScaleService.Scales.Count-1;i++)
+                lock (ScaleService.Scales)
                 {
-                    int ctr = 0;
-                    while (ctr < ScaleService.Scales.Count - 1)
+                    for(int i=0;i<ScaleService.Scales.Count-1;i++)
                     {
-                        Scale s1 = GetScale(ScaleService.Scales[ctr].Oid);
-                        Scale s2 = GetScale(ScaleService.Scales[ctr + 1].Oid);
-
-                        if (s1 != null && s2 != null && s1.Index > s2.Index)
+                        int ctr = 0;
+                        while (ctr < ScaleService.Scales.Count - 1)
                         {
-                            ScaleData data = ScaleService.Scales[ctr + 1];
-                            ScaleService.Scales.RemoveAt(ctr + 1);
-                            ScaleService.Scales.Insert(ctr, data);
-                        }
+                            Scale s1 = GetScale(ScaleService.Scales[ctr].Oid);
+                            Scale s2 = GetScale(ScaleService.Scales[ctr + 1].Oid);
 
-                        ctr += 1;
+                            if (s1 != null && s2 != null && s1.Index > s2.Index)
+                            {
+                                ScaleData data = ScaleService.Scales[ctr + 1];
+                                ScaleService.Scales.RemoveAt(ctr + 1);
+                                ScaleService.Scales.Insert(ctr, data);
+                            }
+
+                            ctr += 1;
+                        }
                     }
                 }
 
@@ -336,7 +354,7 @@ namespace ScaleServerService
             catch (Exception ex)
             {
                 Trace.WriteLine(ex.ToString());
-                errors.Add(ex.ToString());
+                LogEvent(ex.ToString());
             }
         }
 
@@ -378,6 +396,7 @@ namespace ScaleServerService
                 }
 
                 LogEvent(msg.ToString());
+                msg.Clear();
             }
 
             try
@@ -406,6 +425,13 @@ namespace ScaleServerService
                 Trace.WriteLine(ex.Message);
                 msg.AppendLine(ex.ToString());
             }
+
+            foreach (string err in errors)
+            {
+                msg.AppendLine(err);
+            }
+
+            LogEvent(msg.ToString());
         }
 
         private void StartWebServer()
@@ -508,7 +534,14 @@ namespace ScaleServerService
                 foreach (Connection c in ServerPort.Connections.Values)
                 {
 
-                    c.DataToSend = Data;
+                    try
+                    {
+                        c.DataToSend = Data;
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine(ex.Message);
+                    }
                 }
             }
             catch { }
@@ -522,10 +555,13 @@ namespace ScaleServerService
 
         public string GetWeight(Guid ScaleID)
         {
-            foreach (Scale scale in Scales)
+            lock (Scales)
             {
-                if (scale.ScaleID == ScaleID)
-                    return scale.GetWeight();
+                foreach (Scale scale in Scales)
+                {
+                    if (scale.ScaleID == ScaleID)
+                        return scale.GetWeight();
+                }
             }
 
             return "-2";
@@ -541,9 +577,12 @@ namespace ScaleServerService
 
                     if (!Refreshing)
                     {
-                        foreach (ScaleData scl in ScaleService.Scales)
+                        lock (ScaleService.Scales)
                         {
-                            scl.Weight = GetWeight(scl.Oid);
+                            foreach (ScaleData scl in ScaleService.Scales)
+                            {
+                                scl.Weight = GetWeight(scl.Oid);
+                            }
                         }
                     }
 

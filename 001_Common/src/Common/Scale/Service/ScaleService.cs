@@ -55,7 +55,10 @@ namespace ScaleServerService
 
         public virtual ScaleData[] GetScales()
         {
-            return Scales.ToArray();
+            lock (Scales)
+            {
+                return Scales.ToArray();
+            }
         }
 
         public virtual ScaleData GetScale(Guid Scale)
@@ -64,10 +67,13 @@ namespace ScaleServerService
             {
                 if (Scales != null)
                 {
-                    foreach (ScaleData s in Scales)
+                    lock (Scales)
                     {
-                        if (s.Oid == Scale)
-                            return s;
+                        foreach (ScaleData s in Scales)
+                        {
+                            if (s.Oid == Scale)
+                                return s;
+                        }
                     }
                 }
             }
@@ -145,10 +151,13 @@ namespace ScaleServerService
 
         private Scale FindScale(Guid ScaleID)
         {
-            foreach (Scale scale in ScaleManager.Instance.Scales)
+            lock (ScaleManager.Instance.Scales)
             {
-                if (scale.ScaleID == ScaleID)
-                    return scale;
+                foreach (Scale scale in ScaleManager.Instance.Scales)
+                {
+                    if (scale.ScaleID == ScaleID)
+                        return scale;
+                }
             }
 
             return null;

@@ -209,7 +209,7 @@ namespace ScaleServerService
     {
         string filename = System.IO.Path.Combine(RootPath, aPath);
 
-        if (System.IO.File.Exists(filename))
+        if (Path.GetFullPath(filename).StartsWith(Path.GetFullPath(RootPath + Path.DirectorySeparatorChar), StringComparison.Ordinal) && System.IO.File.Exists(filename))
         {
             aResponse.Header.ContentType = aContentType;
 
