@@ -163,6 +163,9 @@ namespace ScaleServerService.Tests
                 scale.Zero();
                 scale.Reboot();
                 DiadeXml xml = new DiadeXml();
+                LocalSettings.WriteInt("Scale", "XmlPort", TestEnvironment.FreePort());
+                Assert.ThrowsAny<SocketException>(() => xml.StartVNC("secret"));
+                LocalSettings.WriteInt("Scale", "XmlPort", TestEnvironment.PortOf(diade));
                 Assert.True(xml.StartVNC("secret"));
                 Assert.True(xml.StopVNC());
 

@@ -31,6 +31,11 @@ namespace ScaleServerService.Tests
 
             LocalSettings.WriteInt("Tests/Nested/Deep", "Missing", 18);
             Assert.Equal(18, LocalSettings.ReadInt("Tests/Nested/Deep", "Missing", 17));
+
+            // keys beside a sub-section
+            Assert.Equal(5, LocalSettings.ReadInt("Tests/Nested", "Beside", 5));
+            LocalSettings.WriteInt("Tests/Nested", "Beside", 6);
+            Assert.Equal(6, LocalSettings.ReadInt("Tests/Nested", "Beside", 5));
         }
 
         [Fact]
@@ -58,27 +63,49 @@ namespace ScaleServerService.Tests
         }
 
         [Fact]
+        public void SettingsAreAppliedAndReadAtAStartBeforeAnyKey()
+        {
+            string file = Path.Combine(TestEnvironment.Folder, "applied", "LocalSettings.config");
+
+            Assert.Equal("yes", InANewStart(file, ApplyFirst));
+            Assert.Contains("value=\"yes\"", InANewStart(file, ReadSettingsFirst));
+        }
+
+        static void ApplyFirst()
+        {
+            LocalSettings.FileName = (string)AppDomain.CurrentDomain.GetData("file");
+            LocalSettings.ApplySettings("<?xml version=\"1.0\" encoding=\"utf-8\"?><configuration><Tests><add key=\"Applied\" value=\"yes\" /></Tests></configuration>");
+            AppDomain.CurrentDomain.SetData("value", LocalSettings.ReadString("Tests", "Applied", "no"));
+        }
+
+        static void ReadSettingsFirst()
+        {
+            LocalSettings.FileName = (string)AppDomain.CurrentDomain.GetData("file");
+            AppDomain.CurrentDomain.SetData("value", LocalSettings.ReadSettings());
+        }
+
+        [Fact]
         public void NextStartReadsTheFileWhoseNameHoldsBackslashes()
         {
             // as under Mono, where the default name's backslashes are part of the file name
             string file = Path.Combine(TestEnvironment.Folder, "ZENDALIA\\Pay To Weigh\\LocalSettings.config");
 
-            Assert.Equal("default", StartAndReadKey(file));
-            Assert.Equal("written", StartAndReadKey(file));
+            Assert.Equal("default", InANewStart(file, ReadAndWriteKey));
+            Assert.Equal("written", InANewStart(file, ReadAndWriteKey));
         }
 
-        static string StartAndReadKey(string file)
+        static string InANewStart(string file, CrossAppDomainDelegate start)
         {
-            AppDomain start = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
+            AppDomain domain = AppDomain.CreateDomain("start", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
-                start.SetData("file", file);
-                start.DoCallBack(ReadAndWriteKey);
-                return (string)start.GetData("value");
+                domain.SetData("file", file);
+                domain.DoCallBack(start);
+                return (string)domain.GetData("value");
             }
             finally
             {
-                AppDomain.Unload(start);
+                AppDomain.Unload(domain);
             }
         }
 

@@ -55,9 +55,10 @@ namespace ScaleServerService
             if (Port <= 0 || Port > 65535)
                 throw new Exception("Port number is outside of expected range");
 
-            tcpClient = new TcpClient();
+            TcpClient client = new TcpClient();
             IPEndPoint x = new IPEndPoint(IPAddress.Parse(Host), Port);
-            tcpClient.Connect(x);
+            client.Connect(x);
+            tcpClient = client;
 
             dataStream = tcpClient.GetStream();
             thread = new Thread(PortMonitor);

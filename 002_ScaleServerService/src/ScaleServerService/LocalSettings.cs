@@ -27,7 +27,7 @@ namespace ScaleServerService
 
         private static void InitializeXmlDoc()
         {
-            if (xmlDoc == null)
+            if (rootNode == null)
             {
                 xmlDoc = new XmlDocument();
                 LoadFromConfig();
@@ -195,7 +195,7 @@ namespace ScaleServerService
             if (!KeyExists(parentNode, strKey)) throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
             foreach (XmlNode childNode in parentNode)
             {
-                if (childNode.Attributes["key"].Value == strKey)
+                if (childNode.Attributes?["key"]?.Value == strKey)
                     childNode.Attributes["value"].Value = newValue;
             }
             SaveConfig();
@@ -212,7 +212,7 @@ namespace ScaleServerService
             if (!KeyExists(parentNode, strKey)) throw new ArgumentNullException("Key", "<" + strKey + "> does not exist in the configuration. Update failed.");
             foreach (XmlNode childNode in parentNode)
             {
-                if (childNode.Attributes["key"].Value == strKey)
+                if (childNode.Attributes?["key"]?.Value == strKey)
                     parentNode.RemoveChild(childNode);
             }
             SaveConfig();
@@ -230,7 +230,7 @@ namespace ScaleServerService
             {
                 foreach (XmlNode key in parentNode)
                 {
-                    if (key.Attributes["key"].Value == strKey)
+                    if (key.Attributes?["key"]?.Value == strKey)
                         return true;
                 }
             }
@@ -283,7 +283,7 @@ namespace ScaleServerService
                 {
                     foreach (XmlNode key in node)
                     {
-                        if (key.Attributes["key"].Value == strKey)
+                        if (key.Attributes?["key"]?.Value == strKey)
                             return key.Attributes["value"].Value;
                     }
 
@@ -412,37 +412,55 @@ namespace ScaleServerService
 
         public static string ReadSettings()
         {
-            using (MemoryStream ms = new MemoryStream())
+            m.WaitOne();
+            try
             {
-                using (XmlWriter wr = XmlWriter.Create(ms, writerSettings))
+                InitializeXmlDoc();
+                using (MemoryStream ms = new MemoryStream())
                 {
-                    xmlDoc.Save(wr);
+                    using (XmlWriter wr = XmlWriter.Create(ms, writerSettings))
+                    {
+                        xmlDoc.Save(wr);
+                    }
+                    ms.Position = 0;
+                    using (StreamReader reader = new StreamReader(ms))
+                    {
+                        return reader.ReadToEnd();
+                    }
                 }
-                ms.Position = 0;
-                using (StreamReader reader = new StreamReader(ms))
-                {
-                    return reader.ReadToEnd();
-                }
+            }
+            finally
+            {
+                m.ReleaseMutex();
             }
         }
 
         public static void ApplySettings(string Settings)
         {
             if (string.IsNullOrEmpty(Settings)) return;
-            using (MemoryStream ms = new MemoryStream())
+            m.WaitOne();
+            try
             {
-                using (StreamWriter wr = new StreamWriter(ms, new UTF8Encoding(false), 1024, true))
+                InitializeXmlDoc();
+                using (MemoryStream ms = new MemoryStream())
                 {
-                    wr.Write(Settings);
+                    using (StreamWriter wr = new StreamWriter(ms, new UTF8Encoding(false), 1024, true))
+                    {
+                        wr.Write(Settings);
+                    }
+                    ms.Position = 0;
+                    using (XmlReader rdr = XmlReader.Create(ms, readerSettings))
+                    {
+                        xmlDoc.Load(rdr);
+                    }
+                    rootNode = xmlDoc.SelectSingleNode("configuration");
                 }
-                ms.Position = 0;
-                using (XmlReader rdr = XmlReader.Create(ms, readerSettings))
-                {
-                    xmlDoc.Load(rdr);
-                }
-                rootNode = xmlDoc.SelectSingleNode("configuration");
+                SaveConfig();
             }
-            SaveConfig();
+            finally
+            {
+                m.ReleaseMutex();
+            }
         }
         #endregion
     }
