@@ -10,9 +10,9 @@ namespace ScaleServerService.Tests
         static string PageFolder()
         {
             DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "002_ScaleServerService")))
+            while (!Directory.Exists(Path.Combine(folder.FullName, "src")))
                 folder = folder.Parent;
-            return Path.Combine(folder.FullName, "002_ScaleServerService", "src", "ScaleServerService", "www");
+            return Path.Combine(folder.FullName, "src", "ScaleServerService", "www");
         }
 
         [Fact]
