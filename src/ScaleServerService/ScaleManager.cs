@@ -319,19 +319,19 @@ namespace ScaleServerService
             {
                 int Provider = LocalSettings.ReadInt("Database", "Provider", 0);
 
-                string vdb5 = LocalSettings.ReadString("Database", "Catalog", "ScaleRelay.vdb5");
+                string Catalog = LocalSettings.ReadString("Database", "Catalog", "ScaleRelay.vdb5");
                 string UserName = LocalSettings.ReadString("Database", "UserID", string.Empty);
-                string Pasword = LocalSettings.ReadString("Database", "Password", string.Empty);
+                string Password = LocalSettings.ReadString("Database", "Password", string.Empty);
                 string DataSource = LocalSettings.ReadString("Database", "DataSource", @".\SQLEXPRESS");
                 int port = LocalSettings.ReadInt("Database", "Port", 0);
 
                 if (Provider == 0)
                 {
-                    session1.ConnectionString = string.Format("XpoProvider=VistaDB5;Data Source={0}\\{1}", Path.GetDirectoryName(LocalSettings.FileName), vdb5);
+                    session1.ConnectionString = string.Format("XpoProvider=VistaDB5;Data Source={0}\\{1}", Path.GetDirectoryName(LocalSettings.FileName), Catalog);
                 }
                 else
                 {
-                    session1.ConnectionString = string.Format("Initial Catalog={0};Data Source={1}", vdb5, DataSource);
+                    session1.ConnectionString = string.Format("Initial Catalog={0};Data Source={1}", Catalog, DataSource);
 
                     if (port > 0)
                         session1.ConnectionString = string.Format("{0},{1}", session1.ConnectionString, port);
@@ -339,7 +339,7 @@ namespace ScaleServerService
                     if (string.IsNullOrEmpty(UserName))
                         session1.ConnectionString = "Integrated Security=SSPI;Pooling=false;" + session1.ConnectionString;
                     else
-                        session1.ConnectionString = string.Format("{0};User ID={1};Password={2}", session1.ConnectionString, UserName, Pasword);
+                        session1.ConnectionString = string.Format("{0};User ID={1};Password={2}", session1.ConnectionString, UserName, Password);
                 }
 
                 IDataLayer dx = XpoDefault.DataLayer;
