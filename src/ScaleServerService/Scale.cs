@@ -605,11 +605,7 @@ namespace ScaleServerService
       if ((string.IsNullOrEmpty(data)) || (data.Length < 10))
         return;
 
-      byte b1 = (byte)data[0];
-
       byte b2 = (byte)data[1];
-
-      byte b3 = (byte)data[2];
 
       var ctW = data.Substring(3, 6);
 
@@ -762,9 +758,7 @@ namespace ScaleServerService
 
           Trace.WriteLine($"Opening COM{this.Port}");
 
-          var b = (int)this.Configuration.Baud;
-
-          switch (b)
+          switch ((int)this.Configuration.Baud)
           {
             case 300 :
               this.port.BaudRate = SerialPort.SerialBaudRate.Baud_300;
@@ -807,9 +801,7 @@ namespace ScaleServerService
               break;
           }
 
-          var b1 = this.Configuration.Port;
-
-          switch (b1)
+          switch (this.Configuration.Port)
           {
             case 1:
               this.port.Port = SerialPort.SerialCommPort.Comm_1;
